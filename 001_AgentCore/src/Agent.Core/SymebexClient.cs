@@ -62,7 +62,12 @@ public sealed class SymebexClient
     {
         using var request = new HttpRequestMessage(method, path) { Content = content };
         if (token is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        using var response = await _http.SendAsync(request, ct);
+        HttpResponseMessage response;
+        // The client's own time-out is a fault of the moment, not the caller cancelling.
+        try { response = await _http.SendAsync(request, ct); }
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
+        { throw new AgentException("The Symebex server did not answer in time."); }
+        using var _ = response;
         var text = await response.Content.ReadAsStringAsync(ct);
         if (!response.IsSuccessStatusCode)
             throw new AgentException(ErrorText(text) ?? $"The Symebex server answered {(int)response.StatusCode}.");
@@ -77,6 +82,6 @@ public sealed class SymebexClient
             using var doc = JsonDocument.Parse(body);
             return doc.RootElement.TryGetProperty("error", out var e) ? e.GetString() : null;
         }
-        catch (JsonException) { return null; }
+        catch (Exception) { return null; }
     }
 }

@@ -79,7 +79,7 @@ public sealed class SessionManager : IAsyncDisposable
     private async Task TryResumeAsync(CancellationToken ct)
     {
         if (_session is not null) return;
-        var saved = AgentSettings.ReadSecret("session-code");
+        var saved = AgentSettings.ReadFlag("keep-session", true) ? AgentSettings.ReadSecret("session-code") : null;
         if (string.IsNullOrWhiteSpace(saved)) return;
 
         // A single failed attempt proves nothing: the server may still be starting when the
@@ -223,7 +223,7 @@ public sealed class SessionManager : IAsyncDisposable
     {
         var sharing = LiveSharing(NetworkInspector.EquipmentAdapters());
         // The internet connection's network is shared only when the operator turned that on.
-        if (AgentSettings.ReadFlag("share-internet"))
+        if (AgentSettings.ReadFlag("share-internet", false))
         {
             var net = NetworkInspector.InternetAdapter();
             if (net?.Cidr is not null && !sharing.Contains(net.Cidr)) sharing.Add(net.Cidr);
@@ -351,6 +351,14 @@ public sealed class SessionManager : IAsyncDisposable
             await _serial.StopAsync();
             throw;
         }
+        return await StateAsync(ct);
+    }
+
+    /// <summary>"Check again": re-probes the equipment and brings the shared networks in step now.</summary>
+    public async Task<AgentState> CheckAsync(CancellationToken ct = default)
+    {
+        if (_session is null) throw new AgentException("No session is running.");
+        await ReconcileSharingAsync(ct);
         return await StateAsync(ct);
     }
 
