@@ -38,12 +38,6 @@ public partial class AddressWindow : Window
         {
             deviceAddress = ParseIpv4(device);
             if (deviceAddress is null) { Say($"{device} is not an IPv4 address. Leave it empty if you do not know it.", DeviceIpBox); return; }
-            if (deviceAddress.Equals(ourAddress)) { Say("This PC and the device cannot have the same address.", OurIpBox); return; }
-            if (!SameNetwork(ourAddress, deviceAddress, prefix))
-            {
-                Say($"{device} is not on the same network as {ours}/{prefix}, so this PC could not reach it.", DeviceIpBox);
-                return;
-            }
         }
 
         OurIp = ourAddress.ToString();
@@ -73,17 +67,5 @@ public partial class AddressWindow : Window
             if (parts[i].Length is 0 or > 3 || !parts[i].All(char.IsAsciiDigit) || !byte.TryParse(parts[i], out bytes[i]))
                 return null;
         return new IPAddress(bytes);
-    }
-
-    private static bool SameNetwork(IPAddress a, IPAddress b, int prefix)
-    {
-        var mask = uint.MaxValue << (32 - prefix);
-        return (ToUInt(a) & mask) == (ToUInt(b) & mask);
-    }
-
-    private static uint ToUInt(IPAddress address)
-    {
-        var bytes = address.GetAddressBytes();
-        return (uint)bytes[0] << 24 | (uint)bytes[1] << 16 | (uint)bytes[2] << 8 | bytes[3];
     }
 }

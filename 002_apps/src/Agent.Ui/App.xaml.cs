@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Threading;
 
 namespace Agent.Ui;
 
@@ -19,7 +18,6 @@ public partial class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        DispatcherUnhandledException += App_DispatcherUnhandledException;
 
         if (!IsPreview(e.Args))
         {
@@ -41,15 +39,5 @@ public partial class App : Application
         try { Task.Run(AgentHost.StopAsync).GetAwaiter().GetResult(); }
         catch (Exception ex) { AgentHost.Log("could not stop the agent: " + ex.Message); }
         base.OnExit(e);
-    }
-
-    /// <summary>
-    /// A button that fails must not take the agent down with it: the session and what it
-    /// changed on this computer live in this process.
-    /// </summary>
-    private void App_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
-    {
-        AgentHost.Log("unexpected error: " + e.Exception);
-        e.Handled = true;
     }
 }

@@ -260,7 +260,7 @@ namespace Agent.Ui
             // ---- share ----
             if (s.Sharing.Count > 0)
             {
-                SelectAdapter(s.EquipmentAdapter, (Describe(s.EquipmentAdapter, s.EquipmentCard) is { Length: > 0 } described ? described.TrimStart(' ', 'o', 'n', ' ') : string.Join(", ", s.Sharing)));
+                SelectAdapter(s.EquipmentAdapter, (Describe(s.EquipmentAdapter, s.EquipmentCard) is { Length: > 0 } described ? described[" on ".Length..] : string.Join(", ", s.Sharing)));
                 var on = Describe(s.EquipmentAdapter, s.EquipmentCard);
                 if (s.EquipmentReachable == false)
                 {
@@ -793,8 +793,8 @@ namespace Agent.Ui
             _busy = true;
             try
             {
-                await PipeClient.SendAsync(new PipeRequest { Command = "check" });
-                await RefreshAsync();
+                var response = await PipeClient.SendAsync(new PipeRequest { Command = "check" });
+                if (response.State is not null) Render(response.State);
             }
             catch (Exception) { }
             finally { _busy = false; }
