@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 
 namespace Agent.Core;
@@ -25,30 +24,11 @@ public sealed class RustdeskController
     /// <summary>Stops the RustDesk service, so nobody can come in through it.</summary>
     public void Revoke()
     {
-        Run("net", "stop " + ServiceName);
-        var (got, output) = Run("sc", "query " + ServiceName);
+        VncController.RunCapture("net", "stop " + ServiceName);
+        var (got, output) = VncController.RunCapture("sc", "query " + ServiceName);
         if (got && output.Contains("RUNNING", StringComparison.OrdinalIgnoreCase))
             _log("rustdesk: COULD NOT stop the old remote access service - it may still be listening");
         else
             _log("rustdesk: old remote access closed");
-    }
-
-    private static (bool Ok, string Output) Run(string exe, string args)
-    {
-        try
-        {
-            var psi = new ProcessStartInfo(exe, args)
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-                CreateNoWindow = true,
-            };
-            using var p = Process.Start(psi);
-            if (p is null) return (false, "");
-            var so = p.StandardOutput.ReadToEnd();
-            return (p.WaitForExit(20_000) && p.ExitCode == 0, so);
-        }
-        catch (Exception) { return (false, ""); }
     }
 }

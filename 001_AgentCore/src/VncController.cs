@@ -200,7 +200,7 @@ public sealed class VncController
         return got && output.Contains("RUNNING", StringComparison.OrdinalIgnoreCase);
     }
 
-    private (bool Ok, string Output) RunCapture(string exe, string args)
+    internal static (bool Ok, string Output) RunCapture(string exe, string args)
     {
         try
         {

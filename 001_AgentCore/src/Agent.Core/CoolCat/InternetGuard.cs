@@ -118,7 +118,7 @@ public sealed class InternetGuard
 
     private static string Netsh(string args) => Netsh(args, out _) ?? "";
 
-    private static string? Netsh(string args, out bool ok)
+    internal static string? Netsh(string args, out bool ok)
     {
         ok = false;
         try
