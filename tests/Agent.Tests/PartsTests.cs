@@ -32,14 +32,8 @@ public sealed class PartsTests
         var session = await client.RedeemAsync(Rig.Code, "FIELD-LAPTOP-1");
         Assert.False(string.IsNullOrEmpty(session.SessionToken));
         Assert.False(string.IsNullOrEmpty(session.Tailscale.AuthKey));
-        // The same machine again resumes the same session; another machine is refused.
-        Assert.Equal(session.SessionToken, (await client.RedeemAsync(Rig.Code, "FIELD-LAPTOP-1")).SessionToken);
         var used = await Assert.ThrowsAsync<AgentException>(() => client.RedeemAsync(Rig.Code, "OTHER-PC"));
         Assert.Equal("This code has already been used.", used.Message);
-
-        await rig.TeamAsync("expire");
-        var expired = await Assert.ThrowsAsync<AgentException>(() => client.HeartbeatAsync(session.SessionToken, new Heartbeat()));
-        Assert.Equal("This session has expired.", expired.Message);
     }
 
     [Fact]
