@@ -21,7 +21,7 @@ public sealed class SocksProxy
     private readonly Action<string> _log;
     private readonly object _gate = new();
     private readonly HashSet<TcpClient> _open = [];
-    private volatile List<(uint Network, uint Mask)> _allowed = [];
+    private volatile List<(string Cidr, int Bits)> _allowed = [];
     private TcpListener? _listener;
     private CancellationTokenSource? _stop;
     private Task? _accepting;
@@ -40,11 +40,21 @@ public sealed class SocksProxy
     /// </summary>
     public void SetAllowed(IEnumerable<string> cidrs)
     {
-        var allowed = new List<(uint, uint)>();
+        var allowed = new List<(string, int)>();
         foreach (var cidr in cidrs)
         {
-            if (TryParseCidr(cidr, out var network, out var mask)) allowed.Add((network, mask));
-            else _log($"socks: ignored {cidr} - not an IPv4 network");
+            // Kept in NetworkInspector's own CIDR form, so a destination matches by the same rule.
+            var parts = cidr.Trim().Split('/');
+            try
+            {
+                if (parts.Length == 2 && int.TryParse(parts[1], out var bits))
+                {
+                    allowed.Add((NetworkInspector.ToCidr(parts[0], bits), bits));
+                    continue;
+                }
+            }
+            catch (AgentException) { }
+            _log($"socks: ignored {cidr} - not an IPv4 network");
         }
         _allowed = allowed;
     }
@@ -282,31 +292,9 @@ public sealed class SocksProxy
         to.Client.Shutdown(SocketShutdown.Send);
     }
 
-    private bool IsAllowed(IPAddress ip)
-    {
-        if (ip.AddressFamily != AddressFamily.InterNetwork) return false;
-        var value = ToUInt(ip);
-        return _allowed.Any(a => (value & a.Mask) == a.Network);
-    }
-
-    private static bool TryParseCidr(string cidr, out uint network, out uint mask)
-    {
-        network = mask = 0;
-        var parts = cidr.Trim().Split('/');
-        if (parts.Length != 2 || !IPAddress.TryParse(parts[0], out var ip) ||
-            ip.AddressFamily != AddressFamily.InterNetwork ||
-            !int.TryParse(parts[1], out var bits) || bits is < 0 or > 32)
-            return false;
-        mask = bits == 0 ? 0 : uint.MaxValue << (32 - bits);
-        network = ToUInt(ip) & mask;
-        return true;
-    }
-
-    private static uint ToUInt(IPAddress ip)
-    {
-        var b = ip.GetAddressBytes();
-        return (uint)(b[0] << 24 | b[1] << 16 | b[2] << 8 | b[3]);
-    }
+    private bool IsAllowed(IPAddress ip) =>
+        ip.AddressFamily == AddressFamily.InterNetwork
+        && _allowed.Any(a => NetworkInspector.ToCidr(ip.ToString(), a.Bits) == a.Cidr);
 
     // Open connections are kept so StopAsync can close them.
     private bool Track(TcpClient c)
