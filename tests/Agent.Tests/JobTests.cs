@@ -201,18 +201,28 @@ public sealed class JobTests
     }
 
     [Fact]
-    public async Task Job11_Recovery_UndoesLeftoverAddress()
+    public async Task Job11_Recovery_UndoesLeftoverAddressAndResumesKeptSession()
     {
         await using var rig = await Rig.StartAsync(agent: false);
         rig.Equipment();
         var index = NetworkInspector.EquipmentAdapters().Single(a => a.Name == Rig.Nic).Index;
-        // A run that died mid-session: its address is still set and its record still on disk.
+        // A run that died mid-session: its address is still set, its record still on disk, its code kept.
         await new AddressManager().AssignAsync(index, Rig.Nic, Rig.OurIp);
+        AgentSettings.WriteSecret(AgentSettings.SessionCode, Rig.Code);
         Assert.Contains(Rig.OurIp, Rig.Sh($"ip -4 addr show {Rig.Nic}"));
 
         await rig.StartAgentAsync();
         Assert.DoesNotContain(Rig.OurIp, Rig.Sh($"ip -4 addr show {Rig.Nic}"));
         Assert.Null(await new AddressManager().LoadPendingAsync());
+        var state = (await Rig.Send("status")).State!;
+        Assert.True(state.Connected);
+        Assert.Equal(Rig.Code, state.SessionCode);
+
+        // With "Keep the session" off, a start does not resume the kept code.
+        AgentSettings.WriteFlag("keep-session", false);
+        await using var next = new SessionManager(rig.Log.Enqueue);
+        await next.RecoverAsync();
+        Assert.False(next.Connected);
     }
 
     [Fact]

@@ -653,8 +653,10 @@ namespace Agent.Ui
 
         private async void AddressButton_Click(object sender, RoutedEventArgs e)
         {
+            // Picked in the Shared network list: that card (read now, a refresh may refill the list).
+            var chosen = sender == AdapterBox ? (AdapterBox.SelectedItem as ComboBoxItem)?.Tag as EquipmentAdapter : null;
             var adapters = (await PipeClient.SendAsync(new PipeRequest { Command = "adapters" })).Adapters;
-            var target = adapters?.FirstOrDefault(a => a.NeedsAddress) ?? adapters?.FirstOrDefault();
+            var target = chosen ?? adapters?.FirstOrDefault(a => a.NeedsAddress) ?? adapters?.FirstOrDefault();
             if (target == null)
             {
                 MessageBox.Show(this, "No connection is waiting for an address.", "Symebex Connect");
