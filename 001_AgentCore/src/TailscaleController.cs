@@ -118,9 +118,10 @@ public sealed class TailscaleController
         try
         {
             using var doc = JsonDocument.Parse(output);
+            // HostName is only what the OS calls itself; DNSName ("name-1.tailnet.") is the registered name.
             if (doc.RootElement.TryGetProperty("Self", out var self) &&
-                self.TryGetProperty("HostName", out var hostName))
-                return hostName.GetString();
+                self.TryGetProperty("DNSName", out var dnsName) && dnsName.GetString() is { Length: > 0 } name)
+                return name.Split('.')[0];
         }
         catch (JsonException) { }
         return null;

@@ -86,7 +86,7 @@ public sealed class VncController
             if (viewOnly)
             {
                 key.SetValue("PasswordViewOnly", Obfuscate(password), RegistryValueKind.Binary);
-                key.SetValue("Password", Obfuscate(""), RegistryValueKind.Binary);
+                key.DeleteValue("Password", throwOnMissingValue: false);
             }
             else
             {

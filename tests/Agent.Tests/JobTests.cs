@@ -19,7 +19,18 @@ public sealed class JobTests
         Assert.False(refused.Ok);
         Assert.Equal("We do not recognise that code.", refused.Message);
 
+        // Tailscale missing: the start is refused and nothing stays running, so it can be tried again.
+        Directory.SetCurrentDirectory(Path.GetTempPath());
+        var missing = await Rig.Send("start", r => r.Code = Rig.Code);
+        Directory.SetCurrentDirectory(Rig.Stubs);
+        Assert.Equal("The connection software is not installed on this computer.", missing.Message);
+
+        // The mesh registered this node under another name: the agent warns of it.
+        var registered = Environment.MachineName.ToLowerInvariant() + "-1";
+        Environment.SetEnvironmentVariable("SYMEBEX_TAILNET_NAME", registered);
         var state = await rig.StartSessionAsync();
+        Environment.SetEnvironmentVariable("SYMEBEX_TAILNET_NAME", null);
+        Assert.Contains(rig.Log, l => l.Contains($"registered as {registered}"));
         Assert.True(state.Connected);
         Assert.Equal(Rig.Code, state.SessionCode);
         Assert.Equal("127.0.0.1", state.TailnetIp);
@@ -52,6 +63,21 @@ public sealed class JobTests
         var again = await Rig.Send("check");
         Assert.True(again.Ok, again.Message);
         Assert.True(again.State!.EquipmentReachable);
+
+        // Tailscale refuses the routes once (logged out for a moment): the next check advertises them.
+        var login = Path.Combine(rig.StubState, "tailscale", "login");
+        Rig.Sh($"mv {login} {login}.off; ip addr flush dev {Rig.Nic}");
+        await Rig.Send("check");
+        Rig.Sh($"mv {login}.off {login}");
+        await Rig.Send("check");
+        Assert.Equal("", rig.StubFile("tailscale/routes"));
+        Assert.Null(await new AddressManager().LoadPendingAsync());
+
+        Rig.Sh($"mv {login} {login}.off");
+        await rig.SetAddressAsync();
+        Rig.Sh($"mv {login}.off {login}");
+        await Rig.Send("check");
+        Assert.Contains(Rig.Network, rig.StubFile("tailscale/routes"));
     }
 
     [Fact]
@@ -170,9 +196,12 @@ public sealed class JobTests
         await rig.StartSessionAsync();
         await rig.SetAddressAsync();
 
+        Assert.True((await Rig.Send("shareinternet", r => r.Flag = true)).Ok);
+
         await rig.TeamAsync("end");
         var state = await Rig.StateUntilAsync(s => !s.Connected);
         Assert.Equal("The support team ended this session.", state.EndedNotice);
+        Assert.False(state.SharingInternet);
         Assert.Equal("", rig.StubFile("tailscale/routes"));
         Assert.False(File.Exists(Path.Combine(rig.StubState, "tailscale", "up")));
         Assert.DoesNotContain(Rig.OurIp, Rig.Sh($"ip -4 addr show {Rig.Nic}"));
@@ -223,6 +252,12 @@ public sealed class JobTests
         await using var next = new SessionManager(rig.Log.Enqueue);
         await next.RecoverAsync();
         Assert.False(next.Connected);
+
+        // A disconnect that cannot put the address back (the adapter was unplugged) keeps the record for the next start.
+        await rig.SetAddressAsync();
+        Rig.Sh($"ip link del {Rig.Nic}");
+        await Rig.Send("stop");
+        Assert.NotNull(await new AddressManager().LoadPendingAsync());
     }
 
     [Fact]

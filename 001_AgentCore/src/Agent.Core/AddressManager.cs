@@ -69,8 +69,7 @@ public sealed class AddressManager
         var pending = await LoadPendingAsync(ct);
         if (pending is null) return null;
 
-        await RestoreAsync(pending, ct);
-        return pending;
+        return await RestoreAsync(pending, ct) ? pending : null;
     }
 
     public async Task SavePendingAsync(PendingRestore r, CancellationToken ct = default)

@@ -252,7 +252,8 @@ public sealed class SocksProxy
             return null;
         }
 
-        await ReplyAsync(stream, 0, target.Client.LocalEndPoint as IPEndPoint, ct);
+        try { await ReplyAsync(stream, 0, target.Client.LocalEndPoint as IPEndPoint, ct); }
+        catch { target.Dispose(); throw; }
         return target;
     }
 

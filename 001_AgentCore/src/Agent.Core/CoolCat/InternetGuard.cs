@@ -56,6 +56,9 @@ public sealed class InternetGuard
         if (competitors.Count == 0) return new Result();
 
         var target = Math.Max(1, competitors.Min(r => r.Metric) - 1);
+        // A competitor already at the lowest metric cannot be beaten, only tied.
+        if (target >= competitors.Min(r => r.Metric))
+            return new Result { Acted = false, Message = $"could not raise the priority of {name}" };
 
         // Remember the original value so Restore can put the real
         // per-interface value back. index:metric, one line.
@@ -86,7 +89,8 @@ public sealed class InternetGuard
         var parts = saved.Split(':');
         if (parts.Length == 2 && int.TryParse(parts[0], out var index) && int.TryParse(parts[1], out var metric))
         {
-            SetMetric(index, metric);
+            // Not put back: the original stays remembered for the next restore.
+            if (!SetMetric(index, metric)) return;
             _log("guard: interface metric put back");
         }
         AgentSettings.Write(OriginalMetricSetting, "");

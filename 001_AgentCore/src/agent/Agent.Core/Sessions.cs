@@ -38,10 +38,26 @@ public sealed class SessionManager : IAsyncDisposable
     private NetworkInspector.Reachability? _reach;
     private ChatSummary? _chat;
     private string? _vncPassword;
+    private string? _vncMode;
     private RemoteControl _remote = new();
 
     private readonly TailscaleController _tailscale = new();
     private readonly AddressManager _addresses = new();
+
+    // The heartbeat and the operator's requests both change the shared networks, the
+    // restore record and the session: one at a time.
+    private readonly SemaphoreSlim _gate = new(1, 1);
+
+    private async Task<IDisposable> EnterAsync(CancellationToken ct)
+    {
+        await _gate.WaitAsync(ct);
+        return new Releaser(_gate);
+    }
+
+    private sealed class Releaser(SemaphoreSlim gate) : IDisposable
+    {
+        public void Dispose() => gate.Release();
+    }
 
     public SessionManager(Action<string>? log = null, SymebexClient? symebex = null)
     {
@@ -133,52 +149,63 @@ public sealed class SessionManager : IAsyncDisposable
         _endedRemotely = false;
 
         _session = await _symebex.RedeemAsync(code, Environment.MachineName, ct);
-        _log($"redeemed: {_session.VisitTitle} @ {_session.SiteName}");
-
-        CaptureInternetUplink();
-
-        // Share every network that already has an address from the moment the session joins.
-        _sharing = await DecideSharingAsync(ct);
-        var (ok, output) = await _tailscale.UpAsync(
-            _session.Tailscale.LoginServer, _session.Tailscale.AuthKey, _sharing, ct);
-
-        if (!ok)
-        {
-            await RollbackAsync(ct);
-            _session = null;
-            throw new AgentException($"Could not join the support network. {output}");
-        }
-
-        // Check the name the mesh actually registered: route approval looks this machine up
-        // by its Windows name.
-        var registered = await _tailscale.RegisteredHostNameAsync(ct);
-        if (registered is not null && !string.Equals(registered, Environment.MachineName,
-                                                     StringComparison.OrdinalIgnoreCase))
-        {
-            _log($"WARNING: reported {Environment.MachineName} but registered as {registered} - route approval will not find this machine");
-        }
-
-        // Fetch the chat address from the server once, so the operator can reach it even
-        // before the support team sends any.
-        try { _chat = await _symebex.ChatAsync(_session.SessionToken, ct); }
-        catch (Exception) { }
-
-        _code = code;
-        // The code is what resumes a session after a restart, so it is kept as a secret.
-        AgentSettings.WriteSecret("session-code", code);
-
-        // Start the site's internet proxy only after Tailscale is confirmed up. It listens
-        // on this computer's tailnet IP.
         try
         {
-            var tailnetIp = (await _tailscale.AddressesAsync(ct)).FirstOrDefault();
-            if (tailnetIp is not null)
+            _log($"redeemed: {_session.VisitTitle} @ {_session.SiteName}");
+
+            CaptureInternetUplink();
+
+            // Share every network that already has an address from the moment the session joins.
+            _sharing = await DecideSharingAsync(ct);
+            var (ok, output) = await _tailscale.UpAsync(
+                _session.Tailscale.LoginServer, _session.Tailscale.AuthKey, _sharing, ct);
+
+            if (!ok)
             {
-                _socks.SetAllowed(_sharing);
-                await _socks.StartAsync(tailnetIp);
+                await RollbackAsync(ct);
+                _session = null;
+                throw new AgentException($"Could not join the support network. {output}");
             }
+
+            // Check the name the mesh actually registered: route approval looks this machine up
+            // by its Windows name.
+            var registered = await _tailscale.RegisteredHostNameAsync(ct);
+            if (registered is not null && !string.Equals(registered, Environment.MachineName,
+                                                         StringComparison.OrdinalIgnoreCase))
+            {
+                _log($"WARNING: reported {Environment.MachineName} but registered as {registered} - route approval will not find this machine");
+            }
+
+            // Fetch the chat address from the server once, so the operator can reach it even
+            // before the support team sends any.
+            try { _chat = await _symebex.ChatAsync(_session.SessionToken, ct); }
+            catch (Exception) { }
+
+            _code = code;
+            // The code is what resumes a session after a restart, so it is kept as a secret.
+            AgentSettings.WriteSecret("session-code", code);
+
+            // Start the site's internet proxy only after Tailscale is confirmed up. It listens
+            // on this computer's tailnet IP.
+            try
+            {
+                var tailnetIp = (await _tailscale.AddressesAsync(ct)).FirstOrDefault();
+                if (tailnetIp is not null)
+                {
+                    _socks.SetAllowed(_sharing);
+                    await _socks.StartAsync(tailnetIp);
+                }
+            }
+            catch (Exception ex) { _log($"site proxy did not start: {ex.Message}"); }
         }
-        catch (Exception ex) { _log($"site proxy did not start: {ex.Message}"); }
+        // Anything else that fails after the redeem leaves nothing running either, so the
+        // code can be tried again.
+        catch (Exception) when (_session is not null)
+        {
+            await RollbackAsync(CancellationToken.None);
+            _session = null;
+            throw;
+        }
 
         StartHeartbeat();
         return await StateAsync(ct);
@@ -239,6 +266,7 @@ public sealed class SessionManager : IAsyncDisposable
                                                            int prefixLength = 24, string? deviceIp = null,
                                                            CancellationToken ct = default)
     {
+        using var gate = await EnterAsync(ct);
         if (_session is null) throw new AgentException("No session is running.");
 
         var adapter = NetworkInspector.EquipmentAdapters().FirstOrDefault(a => a.Index == interfaceIndex)
@@ -250,11 +278,11 @@ public sealed class SessionManager : IAsyncDisposable
         _ourIp = ourIp;
         _log($"this PC is now {ourIp}/{prefixLength}, sharing {cidr}");
 
-        _sharing = [cidr];
-        _socks.SetAllowed(_sharing);
+        _socks.SetAllowed([cidr]);
 
-        var (ok, output) = await _tailscale.SetRoutesAsync(_sharing, ct);
-        if (!ok)
+        var (ok, output) = await _tailscale.SetRoutesAsync([cidr], ct);
+        if (ok) _sharing = [cidr];
+        else
             _log($"could not advertise {cidr}: {output}");
 
         if (!string.IsNullOrWhiteSpace(deviceIp))
@@ -343,8 +371,8 @@ public sealed class SessionManager : IAsyncDisposable
         // adapter, is caught here before the server is told anything.
         await _serial.StartAsync(portName, baud, ct);
 
-        var tailnetIp = (await _tailscale.AddressesAsync(ct)).FirstOrDefault();
         try {
+            var tailnetIp = (await _tailscale.AddressesAsync(ct)).FirstOrDefault();
             await _symebex.ConsoleAsync(_session.SessionToken, "start", portName, baud,
                                        tailnetIp, 5901, ct);
         } catch {
@@ -427,6 +455,7 @@ public sealed class SessionManager : IAsyncDisposable
 
     public async Task StopAsync(CancellationToken ct = default)
     {
+        using var gate = await EnterAsync(ct);
         _chat = null;
         _remote = new RemoteControl();
         _beat?.Cancel();
@@ -470,7 +499,12 @@ public sealed class SessionManager : IAsyncDisposable
 
         if (_restore is not null)
         {
-            await _addresses.RestoreAsync(_restore, ct);
+            // Not put back: the record stays on disk, so the next start tries again.
+            if (!await _addresses.RestoreAsync(_restore, ct))
+            {
+                _log($"could not put back the network settings on {_restore.InterfaceName}");
+                return;
+            }
             _log($"network settings on {_restore.InterfaceName} put back");
             _restore = null;
         }
@@ -484,6 +518,7 @@ public sealed class SessionManager : IAsyncDisposable
     // </summary>
     private async Task ReconcileSharingAsync(CancellationToken ct)
     {
+        using var gate = await EnterAsync(ct);
         var live = SharesNow();
 
         if (_equipmentIp is not null && live.Count > 0)
@@ -500,16 +535,17 @@ public sealed class SessionManager : IAsyncDisposable
         var gone = _sharing.Except(live).ToList();
         var arrived = live.Except(_sharing).ToList();
 
-        _sharing = live;
-        _socks.SetAllowed(_sharing);   // only what is shared now may be proxied
+        _socks.SetAllowed(live);   // only what is shared now may be proxied
 
-        var (ok, output) = await _tailscale.SetRoutesAsync(_sharing, ct);
+        var (ok, output) = await _tailscale.SetRoutesAsync(live, ct);
         if (!ok)
         {
-            // Logged, but never fatal: the addresses are live either way.
+            // Logged, but never fatal: the addresses are live either way. The list stays as
+            // Tailscale has it, so the next pass tries again.
             _log($"could not update advertised routes: {output}");
             return;
         }
+        _sharing = live;
 
         if (gone.Count > 0)
             _log($"stopped sharing {string.Join(", ", gone)} - the connection went away");
@@ -532,6 +568,7 @@ public sealed class SessionManager : IAsyncDisposable
 
     private void StartHeartbeat()
     {
+        _beat?.Dispose();
         _beat = new CancellationTokenSource();
         var token = _beat.Token;
         _ = Task.Run(async () =>
@@ -600,6 +637,7 @@ public sealed class SessionManager : IAsyncDisposable
             // The server ended or expired this session. Actually put the computer back -
             // just forgetting the session while the network changes stay would leave the
             // operator's machine in a half-restored state.
+            using var gate = await EnterAsync(CancellationToken.None);
             if (_endedRemotely && _session is not null)
             {
                 // Report the real reason: an expiry is not the team choosing to stop.
@@ -616,6 +654,9 @@ public sealed class SessionManager : IAsyncDisposable
                 _session = null;
                 _code = null;
                 AgentSettings.ClearSecret("session-code");
+                // As at Disconnect: the internet adapter and its sharing belong to this session.
+                AgentSettings.Write("auto-internet", "");
+                AgentSettings.WriteFlag("share-internet", false);
                 _remote = new RemoteControl();
                 _sharing = [];
                 _heartbeats = 0;
@@ -634,9 +675,12 @@ public sealed class SessionManager : IAsyncDisposable
     private void ApplyRemoteAccess()
     {
         var asked = _remote.State is "watching" or "controlling";
-        if (asked && _vncPassword is null)
+        var mode = _remote.Mode ?? "control";
+        // A change of mode (watching -> controlling) opens the port again in the new mode.
+        if (asked && (_vncPassword is null || mode != _vncMode))
         {
-            _vncPassword = _vnc.Grant(_remote.Mode ?? "control");
+            _vncMode = mode;
+            _vncPassword = _vnc.Grant(mode);
             // Only a screen port that is actually running is reported as open. If it could
             // not start, say so instead of advertising an address nothing answers.
             _ = _session is null ? Task.CompletedTask
