@@ -388,6 +388,8 @@ namespace Agent.Ui
         {
             var url = _lastState?.ChatUrl;
             if (string.IsNullOrWhiteSpace(url)) return;
+            // The pane could not load before: the chat window is already open.
+            if (_chat != null) { _chat.Activate(); return; }
             SetChat(!_chatOpen);
             if (!_chatOpen || _chatLoaded) return;
             try
@@ -594,7 +596,7 @@ namespace Agent.Ui
                 if (response.Ok && response.State is not null) { Render(response.State); return; }
                 if (!response.Ok) MessageBox.Show(this, response.Message ?? "That did not work.", "Symebex Connect");
             }
-            finally { _busy = false; ConsoleButton.IsEnabled = true; }
+            finally { _busy = false; if (_lastState != null) RenderConsole(_lastState); }
         }
 
         private void SettingsButton_Click(object sender, RoutedEventArgs e)
@@ -797,6 +799,7 @@ namespace Agent.Ui
             {
                 var response = await PipeClient.SendAsync(new PipeRequest { Command = "check" });
                 if (response.State is not null) Render(response.State);
+                if (!response.Ok) MessageBox.Show(this, response.Message ?? "That did not work.", "Symebex Connect");
             }
             catch (Exception) { }
             finally { _busy = false; }
@@ -815,6 +818,11 @@ namespace Agent.Ui
             try
             {
                 var response = await PipeClient.SendAsync(new PipeRequest { Command = "stop" });
+                if (!response.Ok)
+                {
+                    MessageBox.Show(this, response.Message ?? "Could not end the session.", "Symebex Connect");
+                    return;
+                }
                 if (response.State is not null) Render(response.State);
                 CodeBox.Text = "";
             }
