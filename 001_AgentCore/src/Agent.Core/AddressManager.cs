@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Agent.Core;
 
@@ -11,13 +12,13 @@ namespace Agent.Core;
 /// </summary>
 public sealed class PendingRestore
 {
-    [System.Text.Json.Serialization.JsonPropertyName("interface_index")]
+    [JsonPropertyName("interface_index")]
     public int InterfaceIndex { get; set; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("interface_name")]
+    [JsonPropertyName("interface_name")]
     public string InterfaceName { get; set; } = "";
 
-    [System.Text.Json.Serialization.JsonPropertyName("our_ip")]
+    [JsonPropertyName("our_ip")]
     public string OurIp { get; set; } = "";
 }
 
@@ -30,7 +31,7 @@ public sealed class AddressManager
     private static string StatePath => Path.Combine(StateDirectory, "pending-restore.json");
 
     /// <summary>Set a fixed address on the adapter. Returns the address and its CIDR.</summary>
-    public async Task<(string PriorIp, string PriorCidr)> AssignAsync(
+    public async Task<(string Address, string Cidr)> AssignAsync(
         int interfaceIndex, string interfaceName, string ourIp,
         int prefixLength = 24, CancellationToken ct = default)
     {

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 
 namespace Agent.Core;
@@ -95,7 +96,7 @@ public sealed class SessionManager : IAsyncDisposable
     private async Task TryResumeAsync(CancellationToken ct)
     {
         if (_session is not null) return;
-        var saved = AgentSettings.ReadFlag("keep-session", true) ? AgentSettings.ReadSecret("session-code") : null;
+        var saved = AgentSettings.ReadFlag("keep-session", true) ? AgentSettings.ReadSecret(AgentSettings.SessionCode) : null;
         if (string.IsNullOrWhiteSpace(saved)) return;
 
         // A single failed attempt proves nothing: the server may still be starting when the
@@ -113,7 +114,7 @@ public sealed class SessionManager : IAsyncDisposable
             {
                 // An ended or expired session will never resume. Stop offering the old code.
                 _log($"the saved session is no longer valid ({ex.Message}) - clearing it");
-                AgentSettings.ClearSecret("session-code");
+                AgentSettings.ClearSecret(AgentSettings.SessionCode);
                 _code = null;
                 return;
             }
@@ -183,7 +184,7 @@ public sealed class SessionManager : IAsyncDisposable
 
             _code = code;
             // The code is what resumes a session after a restart, so it is kept as a secret.
-            AgentSettings.WriteSecret("session-code", code);
+            AgentSettings.WriteSecret(AgentSettings.SessionCode, code);
 
             // Start the site's internet proxy only after Tailscale is confirmed up. It listens
             // on this computer's tailnet IP.
@@ -250,7 +251,7 @@ public sealed class SessionManager : IAsyncDisposable
     {
         var sharing = LiveSharing(NetworkInspector.EquipmentAdapters());
         // The internet connection's network is shared only when the operator turned that on.
-        if (AgentSettings.ReadFlag("share-internet", false))
+        if (AgentSettings.ReadFlag(AgentSettings.ShareInternet, false))
         {
             var net = NetworkInspector.InternetAdapter();
             if (net?.Cidr is not null && !sharing.Contains(net.Cidr)) sharing.Add(net.Cidr);
@@ -324,15 +325,15 @@ public sealed class SessionManager : IAsyncDisposable
             _log("no longer sharing the network on the internet connection");
         }
 
-        AgentSettings.WriteFlag("share-internet", on);
+        AgentSettings.WriteFlag(AgentSettings.ShareInternet, on);
         await ReconcileSharingAsync(ct);
         return await StateAsync(ct);
     }
 
-    // <summary>
-    // Passes the operator's answer to a remote-control request to the server, then opens
-    // or closes the screen port to match.
-    // </summary>
+    /// <summary>
+    /// Passes the operator's answer to a remote-control request to the server, then opens
+    /// or closes the screen port to match.
+    /// </summary>
     public async Task<AgentState> RemoteAsync(string action, string? mode = null, CancellationToken ct = default)
     {
         if (_session is null) throw new AgentException("No session is running.");
@@ -343,10 +344,10 @@ public sealed class SessionManager : IAsyncDisposable
         return await StateAsync(ct);
     }
 
-    // <summary>
-    // Opens the COM port the operator chose and tells the server to publish it on the
-    // session's address. "stop" closes it again.
-    // </summary>
+    /// <summary>
+    /// Opens the COM port the operator chose and tells the server to publish it on the
+    /// session's address. "stop" closes it again.
+    /// </summary>
     public async Task<AgentState> ConsoleAsync(string action, string? portName,
                                                int baud, CancellationToken ct = default)
     {
@@ -374,7 +375,7 @@ public sealed class SessionManager : IAsyncDisposable
         try {
             var tailnetIp = (await _tailscale.AddressesAsync(ct)).FirstOrDefault();
             await _symebex.ConsoleAsync(_session.SessionToken, "start", portName, baud,
-                                       tailnetIp, 5901, ct);
+                                       tailnetIp, SerialController.Port, ct);
         } catch {
             await _serial.StopAsync();
             throw;
@@ -469,12 +470,12 @@ public sealed class SessionManager : IAsyncDisposable
         await RollbackAsync(ct);
         _session = null;
         _code = null;
-        AgentSettings.ClearSecret("session-code");
+        AgentSettings.ClearSecret(AgentSettings.SessionCode);
         // The auto-detected internet adapter is per-site: drop it so the next site's picks
         // its own instead of pointing at a name that does not exist there.
-        AgentSettings.Write("auto-internet", "");
+        AgentSettings.Write(AgentSettings.AutoInternet, "");
         // Sharing the site network follows the session, not the person at this laptop.
-        AgentSettings.WriteFlag("share-internet", false);
+        AgentSettings.WriteFlag(AgentSettings.ShareInternet, false);
         _sharing = [];
         _heartbeats = 0;
         _log("disconnected");
@@ -511,11 +512,11 @@ public sealed class SessionManager : IAsyncDisposable
         await _addresses.ClearPendingAsync();
     }
 
-    // <summary>
-    // Keeps the advertised networks in step with what the equipment is doing right now,
-    // and re-probes the equipment address while anything is shared. When nothing is shared
-    // any more, the address this session set is put back.
-    // </summary>
+    /// <summary>
+    /// Keeps the advertised networks in step with what the equipment is doing right now,
+    /// and re-probes the equipment address while anything is shared. When nothing is shared
+    /// any more, the address this session set is put back.
+    /// </summary>
     private async Task ReconcileSharingAsync(CancellationToken ct)
     {
         using var gate = await EnterAsync(ct);
@@ -599,7 +600,7 @@ public sealed class SessionManager : IAsyncDisposable
                         // Where the site network can be reached. Null when no proxy is running:
                         // a stale address on the dashboard would be worse than none.
                         LanProxy = _socks.Running && _socks.Host is not null
-                            ? new LanProxy { Host = _socks.Host, Port = 1080, Cidrs = _sharing }
+                            ? new LanProxy { Host = _socks.Host, Port = SocksProxy.Port, Cidrs = _sharing }
                             : null
                     }, token);
 
@@ -653,10 +654,10 @@ public sealed class SessionManager : IAsyncDisposable
                 catch (Exception ex) { _log($"rollback after remote end: {ex.Message}"); }
                 _session = null;
                 _code = null;
-                AgentSettings.ClearSecret("session-code");
+                AgentSettings.ClearSecret(AgentSettings.SessionCode);
                 // As at Disconnect: the internet adapter and its sharing belong to this session.
-                AgentSettings.Write("auto-internet", "");
-                AgentSettings.WriteFlag("share-internet", false);
+                AgentSettings.Write(AgentSettings.AutoInternet, "");
+                AgentSettings.WriteFlag(AgentSettings.ShareInternet, false);
                 _remote = new RemoteControl();
                 _sharing = [];
                 _heartbeats = 0;
@@ -694,14 +695,14 @@ public sealed class SessionManager : IAsyncDisposable
         }
     }
 
-    // <summary>Tells the server what screen port this computer offers, or why there is none.</summary>
+    /// <summary>Tells the server what screen port this computer offers, or why there is none.</summary>
     private async Task PublishScreenAsync(string? error = null)
     {
         try
         {
             var tailnetIp = (await _tailscale.AddressesAsync()).FirstOrDefault();
             await _symebex.ScreenAsync(_session!.SessionToken, tailnetIp,
-                                      5900, _vncPassword, error);
+                                      VncController.Port, _vncPassword, error);
         }
         catch (Exception ex) { _log($"could not publish the screen details: {ex.Message}"); }
     }
@@ -744,9 +745,9 @@ public sealed class SessionManager : IAsyncDisposable
     /// </summary>
     private static void CaptureInternetUplink()
     {
-        if (!string.IsNullOrWhiteSpace(AgentSettings.Read("preferred-internet"))) return;
+        if (!string.IsNullOrWhiteSpace(AgentSettings.Read(AgentSettings.PreferredInternet))) return;
         var current = DetectedInternetAdapter();
-        if (current is not null) AgentSettings.Write("auto-internet", current);
+        if (current is not null) AgentSettings.Write(AgentSettings.AutoInternet, current);
     }
 
     /// <summary>
@@ -759,9 +760,9 @@ public sealed class SessionManager : IAsyncDisposable
         try
         {
             if (GetBestInterface(publicDns, out var index) == 0)
-                foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+                foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
                 {
-                    if (nic.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) continue;
+                    if (nic.OperationalStatus != OperationalStatus.Up) continue;
                     try
                     {
                         if (nic.GetIPProperties().GetIPv4Properties().Index == index)
@@ -775,9 +776,9 @@ public sealed class SessionManager : IAsyncDisposable
         // Fall back to the default-route table, which covers machines where the API above
         // is unavailable.
         var defaults = NetworkInspector.DefaultRouteInterfaces();
-        foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+        foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
         {
-            if (nic.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) continue;
+            if (nic.OperationalStatus != OperationalStatus.Up) continue;
             try
             {
                 if (defaults.Contains(nic.GetIPProperties().GetIPv4Properties().Index))
