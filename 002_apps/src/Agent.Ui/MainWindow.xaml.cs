@@ -3,22 +3,18 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Shapes;
 using System.Windows.Threading;
 using Agent.Core;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 using WinFormsIcon = System.Drawing.Icon;
 using WinFormsMenu = System.Windows.Forms.ContextMenuStrip;
 using WinFormsMenuItem = System.Windows.Forms.ToolStripMenuItem;
 using WinFormsNotifyIcon = System.Windows.Forms.NotifyIcon;
 using WinFormsSeparator = System.Windows.Forms.ToolStripSeparator;
-using WinFormsTooltip = System.Windows.Forms.ToolTipIcon;
 
 namespace Agent.Ui
 {
@@ -445,7 +441,7 @@ namespace Agent.Ui
             // so keeping them in agreement is why the toggle sits here and,
             // when switched off, removes a mark already on screen rather than
             // waiting for the next session to find out.
-            if (active && AgentSettings.ReadFlag("show-border", true))
+            if (active && AgentSettings.ReadFlag(AgentSettings.ShowBorder, true))
                 ScreenBorder.Show(r.State == "controlling", who);
             else
                 ScreenBorder.Dismiss();

@@ -32,14 +32,14 @@ public partial class SettingsWindow : Window
 
         LoadAdapters();
         StartWithWindows.IsChecked = ReadRunKey();
-        ShowBorder.IsChecked = ReadFlag("show-border", true);
+        ShowBorder.IsChecked = ReadFlag(AgentSettings.ShowBorder, true);
         KeepSession.IsChecked = ReadFlag("keep-session", true);
         _loading = false;
 
         StartWithWindows.Checked += (_, _) => WriteRunKey(true);
         StartWithWindows.Unchecked += (_, _) => WriteRunKey(false);
-        ShowBorder.Checked += (_, _) => WriteFlag("show-border", true);
-        ShowBorder.Unchecked += (_, _) => WriteFlag("show-border", false);
+        ShowBorder.Checked += (_, _) => WriteFlag(AgentSettings.ShowBorder, true);
+        ShowBorder.Unchecked += (_, _) => WriteFlag(AgentSettings.ShowBorder, false);
         KeepSession.Checked += (_, _) => WriteFlag("keep-session", true);
         KeepSession.Unchecked += (_, _) => WriteFlag("keep-session", false);
         PreferredInternet.SelectionChanged += PreferredInternet_SelectionChanged;
@@ -68,7 +68,7 @@ public partial class SettingsWindow : Window
             PreferredInternet.Items.Add(new ComboBoxItem { Content = name + "   (checking…)", Tag = name });
         }
 
-        var saved = ReadText("preferred-internet");
+        var saved = ReadText(AgentSettings.PreferredInternet);
         SelectByTag(
             saved != null && candidates.Any(c => c.Name == saved)
                 ? saved
@@ -91,12 +91,12 @@ public partial class SettingsWindow : Window
     /// <summary>
     /// Label an internet with whether it actually carries traffic, without freezing the window.
     /// </summary>
-    private async System.Threading.Tasks.Task MarkInternetAsync(List<(string Name, string? Ip)> candidates)
+    private async Task MarkInternetAsync(List<(string Name, string? Ip)> candidates)
     {
         foreach (var (name, knownIp) in candidates)
         {
             var ip = knownIp ?? FirstIpv4Named(name);
-            var ok = ip != null && await System.Threading.Tasks.Task.Run(() => NetworkInspector.ReachesInternet(ip));
+            var ok = ip != null && await Task.Run(() => NetworkInspector.ReachesInternet(ip));
             Dispatcher.Invoke(() =>
             {
                 foreach (var entry in PreferredInternet.Items)
@@ -188,7 +188,7 @@ public partial class SettingsWindow : Window
         if (_loading) return;     // do not rewrite the choice we are loading
         if (PreferredInternet.SelectedItem is ComboBoxItem item && item.Tag is string name)
         {
-            WriteText("preferred-internet", name);
+            WriteText(AgentSettings.PreferredInternet, name);
             ShowSaved();
         }
     }
