@@ -55,9 +55,10 @@ public sealed class InternetGuard
             .ToList();
         if (competitors.Count == 0) return new Result();
 
-        var target = Math.Max(1, competitors.Min(r => r.Metric) - 1);
+        var best = competitors.Min(r => r.Metric);
+        var target = Math.Max(1, best - 1);
         // A competitor already at the lowest metric cannot be beaten, only tied.
-        if (target >= competitors.Min(r => r.Metric))
+        if (target >= best)
             return new Result { Acted = false, Message = $"could not raise the priority of {name}" };
 
         // Remember the original value so Restore can put the real

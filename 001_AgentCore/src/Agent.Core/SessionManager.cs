@@ -162,11 +162,7 @@ public sealed class SessionManager : IAsyncDisposable
                 _session.Tailscale.LoginServer, _session.Tailscale.AuthKey, _sharing, ct);
 
             if (!ok)
-            {
-                await RollbackAsync(ct);
-                _session = null;
                 throw new AgentException($"Could not join the support network. {output}");
-            }
 
             // Check the name the mesh actually registered: route approval looks this machine up
             // by its Windows name.
@@ -201,7 +197,7 @@ public sealed class SessionManager : IAsyncDisposable
         }
         // Anything else that fails after the redeem leaves nothing running either, so the
         // code can be tried again.
-        catch (Exception) when (_session is not null)
+        catch (Exception)
         {
             await RollbackAsync(CancellationToken.None);
             _session = null;
@@ -468,6 +464,13 @@ public sealed class SessionManager : IAsyncDisposable
         }
 
         await RollbackAsync(ct);
+        ForgetSession();
+        _log("disconnected");
+    }
+
+    /// <summary>The session is over, whoever ended it: forget it and what belonged to it.</summary>
+    private void ForgetSession()
+    {
         _session = null;
         _code = null;
         AgentSettings.ClearSecret(AgentSettings.SessionCode);
@@ -476,9 +479,9 @@ public sealed class SessionManager : IAsyncDisposable
         AgentSettings.Write(AgentSettings.AutoInternet, "");
         // Sharing the site network follows the session, not the person at this laptop.
         AgentSettings.WriteFlag(AgentSettings.ShareInternet, false);
+        _remote = new RemoteControl();
         _sharing = [];
         _heartbeats = 0;
-        _log("disconnected");
     }
 
     private async Task RollbackAsync(CancellationToken ct)
@@ -652,15 +655,7 @@ public sealed class SessionManager : IAsyncDisposable
                 _lastError = null;
                 try { await RollbackAsync(CancellationToken.None); }
                 catch (Exception ex) { _log($"rollback after remote end: {ex.Message}"); }
-                _session = null;
-                _code = null;
-                AgentSettings.ClearSecret(AgentSettings.SessionCode);
-                // As at Disconnect: the internet adapter and its sharing belong to this session.
-                AgentSettings.Write(AgentSettings.AutoInternet, "");
-                AgentSettings.WriteFlag(AgentSettings.ShareInternet, false);
-                _remote = new RemoteControl();
-                _sharing = [];
-                _heartbeats = 0;
+                ForgetSession();
                 _endedRemotely = false;
                 WakeDashboard();
             }
